@@ -140,6 +140,7 @@ namespace PowerShellInterface
             // Only the first line of the input file is used, and it replaces any command given on
             // the command line.
             commandLine = input.ReadLine();
+            input.Close();
          }
          TextWriter output = System.Console.Out;
          if (outfile != "")
