@@ -15,12 +15,12 @@ namespace PowerShellInterface
          try
          {
             RunspaceConfiguration rsc = RunspaceConfiguration.Create();
-            bool bError = false;
+            bool bFound = false;
             try
             {
                PSSnapInException warning = null;
                rsc.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.Admin", out warning);
-               bError = true;
+               bFound = true;
             }
             catch (Exception)
             {
@@ -29,13 +29,13 @@ namespace PowerShellInterface
             {
                PSSnapInException warning = null;
                rsc.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.E2010", out warning);
-               bError = true;
+               bFound = true;
             }
             catch (Exception)
             {
             }
             // The flag is set once any snap-in loads, so either version is enough; both are tried.
-            if (!bError)
+            if (!bFound)
             {
                output.WriteLine("! Error: No Exchange Management PowerShell snap-ins could be found.");
                return;
