@@ -90,7 +90,7 @@ namespace PowerShellInterface
          {
             // Any failure, including runspace creation, is reported in the same output rather than
             // ending the program.
-            output.WriteLine("! Error: " + e.Message.ToString());
+            output.WriteLine("! Error: " + e.Message);
             output.WriteLine("# ! " + e.StackTrace);
          }
       }
