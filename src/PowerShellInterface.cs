@@ -81,8 +81,8 @@ namespace PowerShellInterface
             // Errors follow all results, each marked with "!"; lines starting with "#" are
             // informational.
             if (errors != null)
-               foreach (PSObject p in errors)
-                  output.WriteLine("! " + p.ToString());
+               foreach (PSObject error in errors)
+                  output.WriteLine("! " + error.ToString());
             scriptInvoker.Dispose();
             rs.Close();
          }
